@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Reflection;
+using System.ServiceModel;
+using Microsoft.AspNet.SignalR.Client;
+using SharedUtils;
+using WCF_IPC_Library;
+using WCF_IPC_Library.DTO;
+using WindowsServiceClient.Util;
+
+namespace WindowsServiceClient.IPC_WCF_Service
+{
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    public class SelnerelSyncWCFServiceIPC : IServiceIPC
+    {
+        private readonly List<IServiceIPC_CallBack> ClientsUIconectados;
+        private readonly IHostControllerIPC hostApplicationIPC;
+
+        public SelnerelSyncWCFServiceIPC(IHostControllerIPC _hostAppIPC)
+        {
+            ClientsUIconectados = new List<IServiceIPC_CallBack>();
+            hostApplicationIPC = _hostAppIPC;
+            hostApplicationIPC.RetaguardaConnection_State_Changed +=
+                HostApplicationIPC_RetaguardaConnection_State_Changed;
+        }
+
+        private void HostApplicationIPC_RetaguardaConnection_State_Changed(object sender,
+            Tuple<RetaguardaConnection_State, RetaguardaConnection_State> e)
+        {
+            //Lista de Todos os Client
+            new List<IServiceIPC_CallBack>(ClientsUIconectados).ForEach(callback =>
+            {
+                //Verifica se já não Fechou a conexão
+                if (((ICommunicationObject)callback).State == CommunicationState.Opened)
+                {
+                    callback.RetaguardaConnection_StateChanged(e);
+                }
+                else
+                {
+                    ClientsUIconectados.Remove(callback);
+                }
+            });
+        }
+
+        #region IServiceIPC
+
+        public void RegistrarClient()
+        {
+            IServiceIPC_CallBack callback = OperationContext.Current.GetCallbackChannel<IServiceIPC_CallBack>();
+            if (callback != null)
+            {
+                if (!ClientsUIconectados.Contains(callback))
+                {
+                    ClientsUIconectados.Add(callback);
+                }
+                Console.WriteLine(string.Concat("ClienteUI Registrado com Sucesso!"));
+
+                LogHelper.Log(LogHelper.LogTarget.EventLog,
+                    string.Concat("ClienteUI Registrado com Sucesso!"), LogHelper.LogType.Info);
+            }
+        }
+
+        public bool CancelarRegistroClient()
+        {
+            try
+            {
+                IServiceIPC_CallBack callback = OperationContext.Current.GetCallbackChannel<IServiceIPC_CallBack>();
+                if (ClientsUIconectados.Contains(callback))
+                {
+                    ClientsUIconectados.Remove(callback);
+                }
+                Console.WriteLine("ClienteUI desconectado com Sucesso!");
+                LogHelper.Log(LogHelper.LogTarget.EventLog,
+                    string.Concat("ClienteUI Desconectado com Sucesso!"), LogHelper.LogType.Info);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Reinicia o Windows Service.
+        /// </summary>
+        public void RestartWindowsService()
+        {
+            ConnectedService._startHostControl.Restart();
+        }
+
+        /// <summary>
+        /// Parar o Windows Service.
+        /// </summary>
+        public void StopWindowsService()
+        {
+            ConnectedService._startHostControl.Stop();
+        }
+
+        /// <summary>
+        /// Retorna as configurações atuais do Windows Service.
+        /// </summary>
+        public ServiceConfig GetCurrentConfig()
+        {
+            return ConnectedService._serviceConfig.ServiceConfig;
+        }
+
+        /// <summary>
+        /// Salva as configurações no Windows Service e reinicia a aplicação.
+        /// </summary>
+        /// <param name="NewConfig"></param>
+        /// <param name="Result">Result é a mensagem do motivo do Set Config não ter dado True</param>
+        public bool SetCurrentConfig(ServiceConfig NewConfig, out string Result)
+        {
+            Result = string.Empty;
+            if (NewConfig.IdentificadorVersaoConfig !=
+                ConnectedService._serviceConfig.ServiceConfig.IdentificadorVersaoConfig)
+            {
+                Result =
+                    "Não foi possível salvar as Configurações, pois as mesmas já foram alteradas por outro Processo.";
+                return false;
+            }
+            ConnectedService._serviceConfig.ServiceConfig = NewConfig;
+            if (ConnectedService._serviceConfig.SaveAppSettings())
+            {
+                ConnectedService._startHostControl.Restart();
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Verifica se a Conexão com a Base de Dados está OK.
+        /// </summary>
+        public Tuple<bool, string> TestDataBaseConnection(string InstanceName, bool WindowsAuthentication,
+            string User, string Password, string Catalog)
+        {
+            bool result = false;
+            string mensagem = "";
+
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
+            builder.DataSource = InstanceName ?? "";
+            builder.InitialCatalog = Catalog ?? "";
+            if (WindowsAuthentication)
+            {
+                builder.IntegratedSecurity = true;
+            }
+            else
+            {
+                builder.UserID = User ?? "";
+                builder.Password = Password ?? "";
+            }
+            string sCon = builder.ConnectionString;
+
+            using (SqlConnection sqlConnection = new SqlConnection(sCon))
+            {
+                try
+                {
+                    sqlConnection.Open();
+                    result = true;
+                }
+                catch (Exception ex)
+                {
+                    result = false;
+                    mensagem = ex.Message;
+                }
+            }
+            return new Tuple<bool, string>(result, mensagem);
+        }
+
+
+        /// <summary>
+        /// Verifica se a URL passada consegue se conectar com sucesso ao Hub do WEB service.
+        /// </summary>
+        public Tuple<bool, string> TestUrl(string Url)
+        {
+            string mensagem = "";
+            AssemblyInfoHelper mSharedInfoVersion = new AssemblyInfoHelper(Assembly.GetEntryAssembly());
+            bool Result = false;
+            using (HubConnection retaguardaHubConnection = new HubConnection(new Uri(Url).ToString()))
+            {
+                var _hub = retaguardaHubConnection.CreateHubProxy("SynchServerHub");
+                try
+                {
+                    retaguardaHubConnection.Start().Wait();
+
+                    if (retaguardaHubConnection.State == ConnectionState.Connected)
+                    {
+                        Result = true;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Result = false;
+                    mensagem = ex.Message;
+                }
+            }
+            return new Tuple<bool, string>(Result, mensagem);
+        }
+
+        /// <summary>
+        /// Retorna o estado atual da Conexão com o WEB Service na Retaguarda.
+        /// </summary>
+        public RetaguardaConnection_State GetRetaguardaConnection_CurrentState()
+        {
+            return Utilitarios.SignalRStateToCloudSelnerelState(ClientAlwaysConnectedSignalR.Instance
+                .StatusConexaoRetaguarda_Current);
+        }
+
+        #endregion
+    }
+}

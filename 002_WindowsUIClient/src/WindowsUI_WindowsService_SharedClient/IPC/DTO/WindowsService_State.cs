@@ -1,0 +1,23 @@
+namespace WindowsUI_WindowsService_SharedClient.IPC.DTO
+{
+    public enum WindowsService_State
+    {
+        Parado,
+        Executando
+    }
+
+    /// <summary>
+    /// Default value is Desconhecido, since it is first and equals zero.
+    /// </summary>
+    public enum RetaguardaConnection_State
+    {   
+        Desconhecido,
+        Desconectado,
+        Conectando,
+        Conectado,
+        Reconectando,
+        Autenticado
+    }
+
+
+}

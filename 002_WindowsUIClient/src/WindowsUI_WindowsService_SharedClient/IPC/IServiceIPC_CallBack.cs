@@ -1,0 +1,15 @@
+using WindowsUI_WindowsService_SharedClient.IPC.DTO;
+using System;
+using System.ServiceModel;
+
+namespace WindowsUI_WindowsService_SharedClient.IPC
+{
+    /// <summary>
+    /// Callback contract the service uses to notify the front end; one-way, so the service never
+    /// waits on the client's reply.
+    /// </summary>
+    public interface IServiceIPC_CallBack {
+        [OperationContract(IsOneWay = true)]
+        void RetaguardaConnection_StateChanged(Tuple<RetaguardaConnection_State, RetaguardaConnection_State> StateChangeData);
+    }
+}
