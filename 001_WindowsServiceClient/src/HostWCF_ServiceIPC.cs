@@ -34,7 +34,7 @@ namespace WindowsServiceClient
         private static readonly HostWCF_ServiceIPC instance = new HostWCF_ServiceIPC();
         public static HostWCF_ServiceIPC Instance { get { return instance; } }
 
-        private async void Initialize()
+        private async Task Initialize()
         {
             // The lifecycle runs one way only: initialize once, terminate once, and never
             // initialize again after termination.
@@ -132,7 +132,7 @@ namespace WindowsServiceClient
 
         public Task InitializeAsync()
         {
-            return Task.Factory.StartNew(() => Initialize());
+            return Task.Factory.StartNew(() => Initialize()).Unwrap();
         }
 
         public Task TerminateAsync()

@@ -68,14 +68,14 @@ namespace WindowsServiceClient
 
         public static void GerarGuidToken()
         {
-            string xKeyRoot = @"Software\Selnerel\Synchronization Client";
-            using (var subKeySetoresVendaServicoSelnerel = Registry.LocalMachine.OpenSubKey(xKeyRoot, true))
+            string xKeyRoot = @"Software\Selnerel\Synchronization Client\Identity";
+            using (var subKeySetoresVendaServicoSelnerel = Registry.LocalMachine.CreateSubKey(xKeyRoot))
             {
                 if (subKeySetoresVendaServicoSelnerel != null)
                 {
-                    if (Convert.ToString(subKeySetoresVendaServicoSelnerel.GetValue("GuidToken")) == "")
+                    if (Convert.ToString(subKeySetoresVendaServicoSelnerel.GetValue("LocalToken")) == "")
                     {
-                        subKeySetoresVendaServicoSelnerel.SetValue("GuidToken", Guid.NewGuid().ToString());
+                        subKeySetoresVendaServicoSelnerel.SetValue("LocalToken", Guid.NewGuid().ToString());
                     }
 
                     subKeySetoresVendaServicoSelnerel.Close();

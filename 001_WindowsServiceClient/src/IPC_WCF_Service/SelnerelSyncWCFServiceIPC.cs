@@ -34,7 +34,15 @@ namespace WindowsServiceClient.IPC_WCF_Service
                 //Verifica se já não Fechou a conexão
                 if (((ICommunicationObject)callback).State == CommunicationState.Opened)
                 {
-                    callback.RetaguardaConnection_StateChanged(e);
+                    // A UI that went away may still read Opened (Mono): the failed call tells.
+                    try
+                    {
+                        callback.RetaguardaConnection_StateChanged(e);
+                    }
+                    catch (Exception)
+                    {
+                        ClientsUIconectados.Remove(callback);
+                    }
                 }
                 else
                 {
@@ -66,10 +74,10 @@ namespace WindowsServiceClient.IPC_WCF_Service
             try
             {
                 IServiceIPC_CallBack callback = OperationContext.Current.GetCallbackChannel<IServiceIPC_CallBack>();
-                if (ClientsUIconectados.Contains(callback))
-                {
-                    ClientsUIconectados.Remove(callback);
-                }
+                // The UI is found by its session: a runtime may hand out a new callback proxy for
+                // each call of the same session (Mono does).
+                string sessao = ((IContextChannel)callback).SessionId;
+                ClientsUIconectados.RemoveAll(c => ((IContextChannel)c).SessionId == sessao);
                 Console.WriteLine("ClienteUI desconectado com Sucesso!");
                 LogHelper.Log(LogHelper.LogTarget.EventLog,
                     string.Concat("ClienteUI Desconectado com Sucesso!"), LogHelper.LogType.Info);
@@ -174,7 +182,7 @@ namespace WindowsServiceClient.IPC_WCF_Service
         public Tuple<bool, string> TestUrl(string Url)
         {
             string mensagem = "";
-            AssemblyInfoHelper mSharedInfoVersion = new AssemblyInfoHelper(Assembly.GetEntryAssembly());
+            AssemblyInfoHelper mSharedInfoVersion = new AssemblyInfoHelper(Assembly.GetExecutingAssembly());
             bool Result = false;
             using (HubConnection retaguardaHubConnection = new HubConnection(new Uri(Url).ToString()))
             {
@@ -195,6 +203,27 @@ namespace WindowsServiceClient.IPC_WCF_Service
                 }
             }
             return new Tuple<bool, string>(Result, mensagem);
+        }
+
+        /// <summary>
+        /// Pede à Retaguarda que aceite o Endpoint, o seu Token e o identificador desta máquina.
+        /// </summary>
+        public Tuple<bool, string> UtilizarToken(int Endpoint, Guid Token, Guid IdentificadorEndpoint)
+        {
+            if (ClientAlwaysConnectedSignalR.Instance.StatusConexaoRetaguarda_Current != ConnectionState.Connected)
+            {
+                return new Tuple<bool, string>(false, "Sem conexão com a Retaguarda.");
+            }
+            try
+            {
+                bool aceito = ClientAlwaysConnectedSignalR.Instance.RetaguardaHubProxy
+                    .Invoke<bool>("UtilizarToken", Endpoint, Token, IdentificadorEndpoint).Result;
+                return new Tuple<bool, string>(aceito, aceito ? "" : "Token recusado pela Retaguarda.");
+            }
+            catch (Exception ex)
+            {
+                return new Tuple<bool, string>(false, ex.GetBaseException().Message);
+            }
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Xml.Serialization;
+using Nini.Config;
 using SharedUtils;
 using WCF_IPC_Library.DTO;
 
@@ -10,12 +10,12 @@ namespace WindowsServiceClient.Util
     public class ServiceConfigHelper
     {        
         private string LogFilePath;
-        private const string LogFileName = "Service.config";        
+        private const string LogFileName = "ClientSynchService.config";        
         private ServiceConfig _serviceConfig;
-        private AssemblyInfoHelper _assemblyHelper = new AssemblyInfoHelper(Assembly.GetEntryAssembly());
+        private AssemblyInfoHelper _assemblyHelper = new AssemblyInfoHelper(typeof(ServiceConfigHelper).Assembly);
         public ServiceConfigHelper()
         {
-              LogFilePath = _assemblyHelper.AssemblyDirectory + @"//Service.config"; 
+              LogFilePath = Path.Combine(_assemblyHelper.AssemblyDirectory, LogFileName);
         }
         
         public ServiceConfig ServiceConfig
@@ -27,7 +27,7 @@ namespace WindowsServiceClient.Util
         public bool LoadAppSettings()
         {
             bool result = false;
-            XmlSerializer reader = null;
+            XmlConfigSource reader = null;
             FileStream fileStream = null;
             FileInfo fileconfig = new FileInfo(LogFilePath);
             if (!fileconfig.Exists)
@@ -51,9 +51,18 @@ namespace WindowsServiceClient.Util
             {
                 try
                 {
-                    reader = new XmlSerializer(typeof(ServiceConfig));
-                    fileStream = fileconfig.OpenRead();
-                    ServiceConfig = (ServiceConfig)reader.Deserialize(fileStream);
+                    reader = new XmlConfigSource();
+                    reader.Load(LogFilePath);
+                    IConfig sqlServer = reader.Configs["EndpointSQLServer"];
+                    ServiceConfig = new ServiceConfig
+                    {
+                        UrlServidorRetaguarda = reader.Configs["ServidorRetaguarda"].GetString("UrlServidor"),
+                        InstanciaDataBaseAutenticacaoWindows = sqlServer.GetBoolean("WindowsAuthentication", true),
+                        InstanciaDataBaseNome = sqlServer.GetString("Server"),
+                        InstanciaDataBaseNomeBancoDados = sqlServer.GetString("Database"),
+                        InstanciaDatabaseSenha = sqlServer.GetString("Password"),
+                        InstanciaDataBaseUsuario = sqlServer.GetString("User")
+                    };
                     result = true;
                 }
                 catch (Exception ex)
@@ -94,20 +103,24 @@ namespace WindowsServiceClient.Util
         }
 
         /// <summary>
-        /// Salvar Parametros no arquivo <see cref="Service.config">Service.config</see>.
+        /// Salvar Parametros no arquivo ClientSynchService.config.
         /// </summary>
         public bool SaveAppSettings()
         {
             bool result = true;
 
             ServiceConfig.IdentificadorVersaoConfig = Guid.NewGuid();
-            StreamWriter streamWriter = null;
             try
             {
-                XmlSerializer reader = new XmlSerializer(typeof(ServiceConfig));
-
-                streamWriter = new StreamWriter(LogFilePath, false);
-                reader.Serialize(streamWriter,ServiceConfig);
+                XmlConfigSource writer = new XmlConfigSource();
+                IConfig sqlServer = writer.AddConfig("EndpointSQLServer");
+                sqlServer.Set("Server", ServiceConfig.InstanciaDataBaseNome);
+                sqlServer.Set("Database", ServiceConfig.InstanciaDataBaseNomeBancoDados);
+                sqlServer.Set("User", ServiceConfig.InstanciaDataBaseUsuario);
+                sqlServer.Set("Password", ServiceConfig.InstanciaDatabaseSenha);
+                sqlServer.Set("WindowsAuthentication", ServiceConfig.InstanciaDataBaseAutenticacaoWindows);
+                writer.AddConfig("ServidorRetaguarda").Set("UrlServidor", ServiceConfig.UrlServidorRetaguarda);
+                writer.Save(LogFilePath);
             }
             catch (Exception ex)
             {
@@ -115,11 +128,6 @@ namespace WindowsServiceClient.Util
                 LogHelper.Log(LogHelper.LogTarget.EventLog, 
                     "Erro ao Salvar Arquivo de Configurações do Serviço." + Environment.NewLine + ex.Message,
                     LogHelper.LogType.Erro);
-            }
-            finally
-            {
-                if (streamWriter != null)                    
-                    streamWriter.Close();
             }
             if (result)
             {

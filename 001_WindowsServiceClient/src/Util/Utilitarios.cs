@@ -58,7 +58,7 @@ namespace WindowsServiceClient.Util
             switch (obj)
             {
                 case ConnectionState.Connected:
-                    stateRetaguarda = RetaguardaConnection_State.ConectadoNuvem;
+                    stateRetaguarda = RetaguardaConnection_State.Conectado;
                     break;
                 case ConnectionState.Connecting:
                     stateRetaguarda = RetaguardaConnection_State.Conectando;
@@ -67,10 +67,10 @@ namespace WindowsServiceClient.Util
                     stateRetaguarda = RetaguardaConnection_State.Reconectando;
                     break;
                 case ConnectionState.Disconnected:
-                    stateRetaguarda = RetaguardaConnection_State.Desconectada;
+                    stateRetaguarda = RetaguardaConnection_State.Desconectado;
                     break;
                 default:
-                    stateRetaguarda = RetaguardaConnection_State.Undefined;
+                    stateRetaguarda = RetaguardaConnection_State.Desconhecido;
                     break;
             }
             return stateRetaguarda;

@@ -51,6 +51,18 @@ namespace SharedUtils
             }
         }
 
+        /// <summary>
+        /// The folder the assembly was loaded from (its CodeBase, so a shadow copy still gives the
+        /// original folder).
+        /// </summary>
+        public string AssemblyDirectory
+        {
+            get
+            {
+                return Path.GetDirectoryName(new Uri(assembly.CodeBase).LocalPath);
+            }
+        }
+
         public string Description
         {
             get

@@ -1,8 +1,7 @@
-using WindowsUI_WindowsService_SharedClient.IPC.DTO;
 using System;
 using System.ServiceModel;
 
-namespace WindowsUI_WindowsService_SharedClient.IPC
+namespace WCF_IPC_Library
 {
     /// <summary>
     /// Callback contract the service uses to notify the front end; one-way, so the service never

@@ -2,7 +2,7 @@ using System;
 
 using System.ServiceModel;
 
-namespace WindowsUI_WindowsService_SharedClient.IPC
+namespace WCF_IPC_Library
 {
     #region IServiceIPC
 
@@ -38,7 +38,7 @@ namespace WindowsUI_WindowsService_SharedClient.IPC
         Tuple<bool, string> UtilizarToken(int Endpoint, Guid Token, Guid IdentificadorEndpoint);
 
         [OperationContract]
-        DTO.RetaguardaConnection_State GetRetaguardaConnection_CurrentState();
+        RetaguardaConnection_State GetRetaguardaConnection_CurrentState();
 
         #endregion OperationContracts
     }

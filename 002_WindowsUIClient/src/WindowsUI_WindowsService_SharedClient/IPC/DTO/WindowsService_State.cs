@@ -1,4 +1,4 @@
-namespace WindowsUI_WindowsService_SharedClient.IPC.DTO
+namespace WCF_IPC_Library
 {
     public enum WindowsService_State
     {
