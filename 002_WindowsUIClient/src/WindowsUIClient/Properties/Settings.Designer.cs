@@ -14,5 +14,18 @@ namespace WindowsUIClient.Properties
                 return defaultInstance;
             }
         }
+
+        /// <summary>
+        /// Caminho do instalador da nova versão do aplicativo.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string CaminhoInstaladorAtualizacao
+        {
+            get
+            {
+                return ((string)(this["CaminhoInstaladorAtualizacao"]));
+            }
+        }
     }
 }

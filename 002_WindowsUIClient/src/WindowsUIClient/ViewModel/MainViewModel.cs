@@ -1,14 +1,10 @@
-using SharedClient.SharedClient.CustomEventArgs;
 using SharedUtils;
 using System;
 using System.ComponentModel;
 using System.Linq.Expressions;
-using WindowsUI_WindowsService_SharedClient.IPC.DTO;
 using WindowsUIClient.IPC_WCF_Service;
 using WindowsUIClient.Util;
 using WCF_IPC_Library;
-using Nini.Ini;
-using SharedWPFUtilities;
 using System.Timers;
 using System.Data.SqlClient;
 using DevExpress.Mvvm.DataAnnotations;

@@ -375,7 +375,7 @@ namespace WindowsUIClient.ViewModel
         {
             bool _bloquearOperacoesIPC = false;
             if (_windowsService.Instalado("SelnerelSyncClientService") &&
-                    (WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.WindowsServiceIPCConnection_CurrentState == WCF_IPC_Library.IPCClientConnectionState.Connected))
+                    (WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.WindowsServiceIPCConnection_CurrentState == WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.IPCconnectionState.Conectado))
             {
                 _bloquearOperacoesIPC = true;
                 MessageBoxService.ShowMessage("Serviço do Windows não conectado.", "Operação Inválida",
@@ -690,7 +690,7 @@ namespace WindowsUIClient.ViewModel
                                           me[BindableBase.GetPropertyName(() => InstanciaDataBaseNomeBancoDados)] +
                                           me[BindableBase.GetPropertyName(() => InstanciaDataBaseUsuario)] +
                                           me[BindableBase.GetPropertyName(() => InstanciaDatabaseSenha)]) &&
-                                          (WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.WindowsServiceIPCConnection_CurrentState == WCF_IPC_Library.IPCClientConnectionState.Connected));
+                                          (WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.WindowsServiceIPCConnection_CurrentState == WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.IPCconnectionState.Conectado));
         }
         public Task TestarConexaoInstanciaDataBase()
         {
@@ -749,7 +749,7 @@ namespace WindowsUIClient.ViewModel
 
             // Only the URL field is validated here, plus the IPC connection the test runs through.
             return (String.IsNullOrEmpty(this[BindableBase.GetPropertyName(() => UrlServidorRetaguarda)]) &&
-                    WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.WindowsServiceIPCConnection_CurrentState == WCF_IPC_Library.IPCClientConnectionState.Connected);
+                    WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.WindowsServiceIPCConnection_CurrentState == WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.IPCconnectionState.Conectado);
         }
 
         public Task TestarUrl()
@@ -926,7 +926,7 @@ namespace WindowsUIClient.ViewModel
                     return result;
                 }
 
-                else if (TokenConfigChanged && (WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.WindowsServiceIPCConnection_CurrentState == WCF_IPC_Library.IPCClientConnectionState.Connected))
+                else if (TokenConfigChanged && (WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.WindowsServiceIPCConnection_CurrentState == WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.IPCconnectionState.Conectado))
                 {
                     result = true;
                 }

@@ -4,17 +4,17 @@ using System.Linq.Expressions;
 using System.ServiceModel;
 using System.ServiceModel.Configuration;
 using WCF_IPC_Library;
-using WindowsUIClient.Extensions;
+using WCF_IPC_Library.Extensions;
 
 namespace WindowsUIClient.IPC_WCF_Service
 {
-    public sealed partial class ClientIPCWindowsService : IServiceIPC_CallBack, System.ComponentModel.INotifyPropertyChanged
+    public sealed partial class WindowsServiceClientIPC : IServiceIPC_CallBack, System.ComponentModel.INotifyPropertyChanged
     {
         #region Singleton implementation
         /// <summary>
         /// Created eagerly once per AppDomain; the private constructor forces use of Instance.
         /// </summary>
-        private static readonly ClientIPCWindowsService instance = new ClientIPCWindowsService();
+        private static readonly WindowsServiceClientIPC instance = new WindowsServiceClientIPC();
         #endregion
         #region Internal Objects
         private System.ServiceProcess.ServiceController _serviceController;
@@ -48,7 +48,7 @@ namespace WindowsUIClient.IPC_WCF_Service
         /// reused after Terminate.
         /// </summary>
         private bool CanCallInitializedOperation { get { return Initialized && (!Terminated); } }
-        private ClientIPCWindowsService()
+        private WindowsServiceClientIPC()
         {
             _serviceController = new System.ServiceProcess.ServiceController("SelnerelSyncClientService");
             // The first attempt runs 1 s after Initialize; later retries switch the interval to 5
@@ -60,7 +60,7 @@ namespace WindowsUIClient.IPC_WCF_Service
             IPCReconnectTimer.AutoReset = false;
         }
         #region Public Properties
-        public static ClientIPCWindowsService Instance { get { return instance; } }
+        public static WindowsServiceClientIPC Instance { get { return instance; } }
 
         private WCF_IPC_Library.RetaguardaConnection_State _retaguardaConnection_CurrentState;
         public WCF_IPC_Library.RetaguardaConnection_State RetaguardaConnection_CurrentState
@@ -231,9 +231,9 @@ namespace WindowsUIClient.IPC_WCF_Service
                 IPCReconnectTimer.Stop();
                 WindowsServiceIPCConnection_CurrentState = IPCconnectionState.Desconectado;
                 // Old must be assigned before Current, otherwise both items of the tuple would
-                // hold Indefinido.
+                // hold Desconhecido.
                 RetaguardaConnection_OldState = RetaguardaConnection_CurrentState;
-                RetaguardaConnection_CurrentState = WCF_IPC_Library.RetaguardaConnection_State.Indefinido;
+                RetaguardaConnection_CurrentState = WCF_IPC_Library.RetaguardaConnection_State.Desconhecido;
                 Tuple<WCF_IPC_Library.RetaguardaConnection_State, WCF_IPC_Library.RetaguardaConnection_State> _stateChangedArgs = new Tuple<WCF_IPC_Library.RetaguardaConnection_State, WCF_IPC_Library.RetaguardaConnection_State>(RetaguardaConnection_OldState, RetaguardaConnection_CurrentState);
                 this.OnRetaguarda_StateChanged.Invoke(_stateChangedArgs);
             }
@@ -263,7 +263,7 @@ namespace WindowsUIClient.IPC_WCF_Service
             }
             finally
             {
-                // Raised on both paths; after a failure the pair reflects the reset to Indefinido
+                // Raised on both paths; after a failure the pair reflects the reset to Desconhecido
                 // done by the fault handling.
                 Tuple<WCF_IPC_Library.RetaguardaConnection_State, WCF_IPC_Library.RetaguardaConnection_State> _stateChangedArgs = new Tuple<WCF_IPC_Library.RetaguardaConnection_State, WCF_IPC_Library.RetaguardaConnection_State>(RetaguardaConnection_OldState, RetaguardaConnection_CurrentState);
                 this.OnRetaguarda_StateChanged.Invoke(_stateChangedArgs);
@@ -276,7 +276,7 @@ namespace WindowsUIClient.IPC_WCF_Service
             IPCReconnectTimer.Interval = 5000;
             WindowsServiceIPCConnection_CurrentState = IPCconnectionState.Desconectado;
             RetaguardaConnection_OldState = RetaguardaConnection_CurrentState;
-            RetaguardaConnection_CurrentState = WCF_IPC_Library.RetaguardaConnection_State.Indefinido;
+            RetaguardaConnection_CurrentState = WCF_IPC_Library.RetaguardaConnection_State.Desconhecido;
             Tuple<WCF_IPC_Library.RetaguardaConnection_State, WCF_IPC_Library.RetaguardaConnection_State> _stateChangedArgs = new Tuple<WCF_IPC_Library.RetaguardaConnection_State, WCF_IPC_Library.RetaguardaConnection_State>(RetaguardaConnection_OldState, RetaguardaConnection_CurrentState);
             this.OnRetaguarda_StateChanged.Invoke(_stateChangedArgs);
             // A faulted WCF channel cannot be reopened, so a fresh channel must exist before the
@@ -324,6 +324,18 @@ namespace WindowsUIClient.IPC_WCF_Service
         public Task<Tuple<bool, string>> TestUrlAsync(string Url)
         {
             return System.Threading.Tasks.Task.Factory.StartNew(() => { return this.pipeProxy.TestUrl(Url); });
+        }
+        public Task<Tuple<bool, string>> UtilizarToken(int Endpoint, Guid Token, Guid IdentificadorEndpoint)
+        {
+            return System.Threading.Tasks.Task.Factory.StartNew(() => { return this.pipeProxy.UtilizarToken(Endpoint, Token, IdentificadorEndpoint); });
+        }
+        private Task RegistrarClientAsync()
+        {
+            return System.Threading.Tasks.Task.Factory.StartNew(() => this.pipeProxy.RegistrarClient());
+        }
+        private Task<bool> CancelarRegistroClientAsync()
+        {
+            return System.Threading.Tasks.Task.Factory.StartNew(() => { return this.pipeProxy.CancelarRegistroClient(); });
         }
         private Task<RetaguardaConnection_State> GetRetaguardaConnection_CurrentStateAsync()
         {
