@@ -92,7 +92,7 @@ namespace Tests
     [Collection("Service")]
     public class ServiceConfigTests
     {
-        private readonly string file = Path.Combine(Path.GetDirectoryName(new Uri(typeof(ServiceConfigHelper).Assembly.CodeBase).LocalPath), "ClientSynchService.config");
+        private readonly string file = TestSupport.ServiceConfigFile;
 
         public ServiceConfigTests()
         {

@@ -16,6 +16,10 @@ namespace Tests
         /// <summary>The folder where Mono keeps the event log of this test run.</summary>
         public static readonly string EventLogFolder = Path.Combine(Path.GetTempPath(), "synctests-eventlog-" + Process.GetCurrentProcess().Id);
 
+        /// <summary>ClientSynchService.config beside the service's assembly (its CodeBase: the tests run shadow-copied).</summary>
+        public static readonly string ServiceConfigFile = Path.Combine(
+            Path.GetDirectoryName(new Uri(typeof(WindowsServiceClient.ConnectedService).Assembly.CodeBase).LocalPath), "ClientSynchService.config");
+
         static TestSupport()
         {
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogFolder);

@@ -29,14 +29,13 @@ namespace Tests
         public ServiceConfigViewModelTests()
         {
             var service = new WindowsServiceClient.Util.ServiceConfigHelper();
-            File.Delete(Path.Combine(Path.GetDirectoryName(new Uri(typeof(WindowsServiceClient.Util.ServiceConfigHelper).Assembly.CodeBase).LocalPath), "ClientSynchService.config"));
+            File.Delete(TestSupport.ServiceConfigFile);
             service.LoadAppSettings();
             service.ServiceConfig.UrlServidorRetaguarda = "http://retaguarda:8088";
             service.SaveAppSettings();
             string serviceFolder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "Service"));
             Directory.CreateDirectory(serviceFolder);
-            File.Copy(Path.Combine(Path.GetDirectoryName(new Uri(typeof(WindowsServiceClient.Util.ServiceConfigHelper).Assembly.CodeBase).LocalPath), "ClientSynchService.config"),
-                      Path.Combine(serviceFolder, "ClientSynchService.config"), true);
+            File.Copy(TestSupport.ServiceConfigFile, Path.Combine(serviceFolder, "ClientSynchService.config"), true);
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(IdentityKey))
             {
                 key.DeleteValue("Endpoint", false);
