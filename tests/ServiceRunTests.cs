@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.ServiceModel;
 using BackOfficeServer;
@@ -31,8 +32,7 @@ namespace Tests
         public RunningService()
         {
             TestSupport.UseEventLog(Source);
-            string folder = Path.GetDirectoryName(new Uri(typeof(ConnectedService).Assembly.CodeBase).LocalPath);
-            File.WriteAllText(Path.Combine(folder, "ClientSynchService.config"),
+            File.WriteAllText(TestSupport.ServiceConfigFile,
                 "<Nini><Section Name=\"ServidorRetaguarda\"><Key Name=\"UrlServidor\" Value=\"" + Url + "\" /></Section>" +
                 "<Section Name=\"EndpointSQLServer\"><Key Name=\"Server\" Value=\".\" /></Section></Nini>");
             StartBackOffice();
@@ -50,6 +50,13 @@ namespace Tests
         public void Dispose()
         {
             BackOffice.Stop();
+            // Mono's named-pipe listener leaves a thread blocked in WaitForConnection after its host
+            // closes; unloading the test AppDomain then may abort the runtime. One connection ends
+            // that wait (the listener refuses it, and its loop has stopped).
+            using (var pipe = new NamedPipeClientStream(".", "SelnerelSyncWCFServiceEndpointIPC"))
+            {
+                try { pipe.Connect(5000); } catch (TimeoutException) { }
+            }
         }
     }
 
@@ -96,8 +103,8 @@ namespace Tests
 
         public void Dispose()
         {
-            factory.Abort();
-            host.Abort();
+            factory.Close();
+            host.Close();
         }
     }
 
