@@ -7,7 +7,7 @@ using WindowsUIClient.IPC_WCF_Service;
 namespace WindowsUIClient
 {
     /// <summary>
-    /// Inicia a conexão com o Serviço e mostra a janela principal; o aplicativo fica na bandeja até
+    /// Mostra a janela principal e depois inicia a conexão com o Serviço; o aplicativo fica na bandeja até
     /// a opção Sair.
     /// </summary>
     public partial class App : Application
@@ -22,9 +22,9 @@ namespace WindowsUIClient
         {
             base.OnStartup(e);
             LogHelper.AppName = NomeExecutavel;
-            WindowsServiceClientIPC.Instance.Initialize();
             MainWindow = new MainWindow();
             MainWindow.Show();
+            WindowsServiceClientIPC.Instance.Initialize();
         }
 
         protected override void OnExit(ExitEventArgs e)
