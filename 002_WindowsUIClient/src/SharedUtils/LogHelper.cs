@@ -23,7 +23,6 @@ namespace SharedUtils
 
         public static void Log(LogTarget target, string message, LogType type)
         {
-            if (target != LogTarget.EventLog) return;
             try
             {
                 using (EventLog eventLog = new EventLog("Application") { Source = AppName })
