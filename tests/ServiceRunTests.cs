@@ -4,10 +4,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
 using BackOfficeServer;
 using Microsoft.AspNet.SignalR.Client;
 using WCF_IPC_Library;
+using WCF_IPC_Library.DTO;
 using WindowsServiceClient;
 using WindowsServiceClient.IPC_WCF_Service;
 using Xunit;
@@ -181,6 +184,15 @@ namespace Tests
                 Tuple<bool, string> nobody = ipc.Service.TestUrl("http://localhost:" + TestSupport.FreePort() + "/SignalR");
                 Assert.False(nobody.Item1);
                 Assert.NotEmpty(nobody.Item2);
+                Tuple<bool, string> malformed = ipc.Service.TestUrl("retaguarda sem esquema/SignalR");
+                Assert.False(malformed.Item1);
+                Assert.NotEmpty(malformed.Item2);
+
+                var silent = new TcpListener(IPAddress.Loopback, 0);
+                silent.Start();
+                Assert.Equal(Tuple.Create(false, "Tempo Excedido para a conexão com a Url."),
+                    ipc.Service.TestUrl("http://localhost:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/SignalR"));
+                silent.Stop();
             }
         }
 
@@ -197,7 +209,41 @@ namespace Tests
         }
 
         [Fact]
-        public void T6_Stop_ends_the_host_and_the_link_and_a_second_start_is_refused()
+        public void T6_SetCurrentConfig_saves_and_restarts_or_keeps_the_running_config()
+        {
+            // Not in the IPC contract: called on the service object.
+            var ipc = new SelnerelSyncWCFServiceIPC(HostWCF_ServiceIPC.Instance);
+            string result;
+            int restarts = service.RestartCalls;
+            ServiceConfig running = ipc.GetCurrentConfig();
+            var edited = new ServiceConfig { IdentificadorVersaoConfig = running.IdentificadorVersaoConfig, UrlServidorRetaguarda = "http://outra:8088" };
+
+            File.Delete(TestSupport.ServiceConfigFile);
+            Directory.CreateDirectory(TestSupport.ServiceConfigFile);
+            try
+            {
+                Assert.False(ipc.SetCurrentConfig(edited, out result));
+                Assert.NotEmpty(result);
+                Assert.Same(running, ipc.GetCurrentConfig());
+            }
+            finally
+            {
+                Directory.Delete(TestSupport.ServiceConfigFile);
+            }
+
+            edited.IdentificadorVersaoConfig = running.IdentificadorVersaoConfig;
+            Assert.True(ipc.SetCurrentConfig(edited, out result));
+            Assert.Equal(restarts + 1, service.RestartCalls);
+            Assert.Same(edited, ipc.GetCurrentConfig());
+            Assert.False(ipc.SetCurrentConfig(running, out result));
+            Assert.NotEmpty(result);
+            running.IdentificadorVersaoConfig = edited.IdentificadorVersaoConfig;
+            running.UrlServidorRetaguarda = service.Url;
+            Assert.True(ipc.SetCurrentConfig(running, out result));
+        }
+
+        [Fact]
+        public void T7_Stop_ends_the_host_and_the_link_and_a_second_start_is_refused()
         {
             Assert.True(new ConnectedService().Stop(service));
 

@@ -58,7 +58,9 @@ namespace WindowsServiceClient
             if (Terminated) throw new InvalidOperationException("Não é possivel executar o método Terminate pois o objeto ja foi terminado anteriormente.");
             Terminated = true;
 
-            hostIPC.Close();
+            // No host without its config section, and a host whose Open failed is faulted and can
+            // only be aborted.
+            if (hostIPC?.State == System.ServiceModel.CommunicationState.Faulted) hostIPC.Abort(); else hostIPC?.Close();
         }
 
         private void ValidateInicializedOperation()
@@ -78,7 +80,9 @@ namespace WindowsServiceClient
 
             System.ServiceModel.Configuration.ServiceModelSectionGroup serviceModelSectionGroup = System.ServiceModel.Configuration.ServiceModelSectionGroup.GetSectionGroup(config);
 
-            if (serviceModelSectionGroup != null)
+            // machine.config declares the section group, so a service file without it still gets
+            // one, with no services.
+            if (serviceModelSectionGroup != null && serviceModelSectionGroup.Services.Services.Count > 0)
             {
                 // Only the first configured service and its first endpoint are used. Any others
                 // are ignored.

@@ -29,7 +29,8 @@ namespace WindowsServiceClient.IPC_WCF_Service
             Tuple<RetaguardaConnection_State, RetaguardaConnection_State> e)
         {
             //Lista de Todos os Client
-            new List<IServiceIPC_CallBack>(ClientsUIconectados).ForEach(callback =>
+            // The list is shared with the WCF calls that register and cancel UIs, hence the lock.
+            lock (ClientsUIconectados) new List<IServiceIPC_CallBack>(ClientsUIconectados).ForEach(callback =>
             {
                 //Verifica se já não Fechou a conexão
                 if (((ICommunicationObject)callback).State == CommunicationState.Opened)
@@ -58,7 +59,7 @@ namespace WindowsServiceClient.IPC_WCF_Service
             IServiceIPC_CallBack callback = OperationContext.Current.GetCallbackChannel<IServiceIPC_CallBack>();
             if (callback != null)
             {
-                if (!ClientsUIconectados.Contains(callback))
+                lock (ClientsUIconectados) if (!ClientsUIconectados.Contains(callback))
                 {
                     ClientsUIconectados.Add(callback);
                 }
@@ -77,7 +78,7 @@ namespace WindowsServiceClient.IPC_WCF_Service
                 // The UI is found by its session: a runtime may hand out a new callback proxy for
                 // each call of the same session (Mono does).
                 string sessao = ((IContextChannel)callback).SessionId;
-                ClientsUIconectados.RemoveAll(c => ((IContextChannel)c).SessionId == sessao);
+                lock (ClientsUIconectados) ClientsUIconectados.RemoveAll(c => ((IContextChannel)c).SessionId == sessao);
                 Console.WriteLine("ClienteUI desconectado com Sucesso!");
                 LogHelper.Log(LogHelper.LogTarget.EventLog,
                     string.Concat("ClienteUI Desconectado com Sucesso!"), LogHelper.LogType.Info);
@@ -128,12 +129,17 @@ namespace WindowsServiceClient.IPC_WCF_Service
                     "Não foi possível salvar as Configurações, pois as mesmas já foram alteradas por outro Processo.";
                 return false;
             }
+            ServiceConfig _configAnterior = ConnectedService._serviceConfig.ServiceConfig;
             ConnectedService._serviceConfig.ServiceConfig = NewConfig;
             if (ConnectedService._serviceConfig.SaveAppSettings())
             {
                 ConnectedService._startHostControl.Restart();
+                return true;
             }
-            return true;
+            // Nothing was saved: the service keeps the configuration it runs with.
+            ConnectedService._serviceConfig.ServiceConfig = _configAnterior;
+            Result = "Não foi possível salvar as Configurações no arquivo do Serviço.";
+            return false;
         }
 
         /// <summary>
@@ -184,23 +190,29 @@ namespace WindowsServiceClient.IPC_WCF_Service
             string mensagem = "";
             AssemblyInfoHelper mSharedInfoVersion = new AssemblyInfoHelper(Assembly.GetExecutingAssembly());
             bool Result = false;
-            using (HubConnection retaguardaHubConnection = new HubConnection(new Uri(Url).ToString()))
+            try
             {
-                var _hub = retaguardaHubConnection.CreateHubProxy("SynchServerHub");
-                try
+                using (HubConnection retaguardaHubConnection = new HubConnection(new Uri(Url).ToString()))
                 {
-                    retaguardaHubConnection.Start().Wait();
+                    var _hub = retaguardaHubConnection.CreateHubProxy("SynchServerHub");
+                    // A server that never answers is a failure. With the 30 s that Dispose then waits
+                    // for the start still pending, the call ends within the UI's one-minute timeout.
+                    if (!retaguardaHubConnection.Start().Wait(TimeSpan.FromSeconds(20)))
+                    {
+                        mensagem = "Tempo Excedido para a conexão com a Url.";
+                    }
 
                     if (retaguardaHubConnection.State == ConnectionState.Connected)
                     {
                         Result = true;
                     }
                 }
-                catch (Exception ex)
-                {
-                    Result = false;
-                    mensagem = ex.Message;
-                }
+            }
+            catch (Exception ex)
+            {
+                Result = false;
+                // Dispose fails as well on a start still pending; the timeout is what is reported.
+                if (mensagem == "") mensagem = ex.Message;
             }
             return new Tuple<bool, string>(Result, mensagem);
         }
