@@ -1,9 +1,11 @@
 extern alias ui;
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using DevExpress.Mvvm;
 using DevExpress.Mvvm.POCO;
 using Microsoft.Win32;
 using ui::WindowsUIClient.IPC_WCF_Service;
@@ -119,6 +121,52 @@ namespace Tests
             viewModel.LoadData(2).Wait();
             Assert.False(viewModel.TokenConfigChanged);
         }
+
+        [Fact]
+        public void A_failing_IPC_call_or_a_missing_machine_token_is_shown_as_a_failure()
+        {
+            var boxes = new MessageBoxes();
+            ((ISupportServices)viewModel).ServiceContainer.RegisterService(boxes);
+
+            // No channel to the service is open in the tests, so each IPC call fails.
+            viewModel.TestarConexaoInstanciaDataBase();
+            Assert.StartsWith("Falha. Teste de Conexão resultou em falha:", boxes.Next());
+            viewModel.TestarUrl();
+            Assert.StartsWith("Falha. Teste de Conexão com a Url resultou em falha:", boxes.Next());
+            Assert.False(viewModel.IsBusy);
+
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(IdentityKey))
+            {
+                key.DeleteValue("LocalToken");
+            }
+            viewModel.LoadData(2).Wait();
+            viewModel.Endpoint = 7;
+            viewModel.TokenSave();
+            Assert.StartsWith("Confirma as Alterações ?", boxes.Next());
+            Assert.StartsWith("As Configurações não foram Salvas", boxes.Next());
+            Assert.False(viewModel.IsBusy);
+        }
+    }
+
+    /// <summary>The window's message boxes, each answered OK, and its dispatcher, which runs at once.</summary>
+    public class MessageBoxes : IMessageBoxService, IDispatcherService
+    {
+        public readonly BlockingCollection<string> Shown = new BlockingCollection<string>();
+
+        public MessageResult ShowMessage(string messageBoxText, string caption, MessageButton button, MessageIcon icon, MessageResult defaultResult)
+        {
+            Shown.Add(caption + " " + messageBoxText);
+            return MessageResult.OK;
+        }
+
+        public void BeginInvoke(Action action) { action(); }
+
+        public string Next()
+        {
+            string message;
+            Assert.True(Shown.TryTake(out message, TimeSpan.FromSeconds(20)), "no message was shown");
+            return message;
+        }
     }
 
     [Collection("Service")]
@@ -149,6 +197,13 @@ namespace Tests
                 Assert.Equal("../Imagens/" + state.Item3 + ".ico", mainView.IconPath);
                 Assert.Equal(Utilitarios.GetCurrentStatusIconName().Item2, mainView.StatusDesc);
             }
+        }
+
+        [Fact]
+        public void Terminate_before_Initialize_is_refused_through_its_task()
+        {
+            var refused = Assert.Throws<AggregateException>(() => WindowsServiceClientIPC.Instance.TerminateAsync().Wait());
+            Assert.IsType<InvalidOperationException>(refused.InnerException);
         }
 
         [Fact]

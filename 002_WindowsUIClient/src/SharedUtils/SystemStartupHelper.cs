@@ -44,8 +44,8 @@ namespace SharedUtils
                 // Quotes keep a path with spaces as one executable, e.g. C:\Program
                 // Files\App\app.exe.
                 rkey.SetValue(AppName, $@"""{Path}""");
-                rkey.Close();
             }
+            rkey?.Close();
         }
 
         public static void RemoveStartup(string AppName, TipoInicializacao tipoInicializacao = TipoInicializacao.CurrentUser)
@@ -71,8 +71,8 @@ namespace SharedUtils
                        .Count() > 0)
             {
                 rkey.DeleteValue(AppName);
-                rkey.Close();
             }
+            rkey?.Close();
         }
     }
 }

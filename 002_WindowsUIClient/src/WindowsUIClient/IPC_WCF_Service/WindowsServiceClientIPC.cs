@@ -101,13 +101,15 @@ namespace WindowsUIClient.IPC_WCF_Service
             IPCReconnectTimer.Start();
             Initialized = true;
         }
-        public async void Terminate()
+        public async Task Terminate()
         {
             ValidateInicializedOperation();
             if (Terminated) throw new InvalidOperationException("Não é possível executar o método Terminate pois o objeto já foi terminado anteriormente.");
             // Set before closing so pipeProxyClosed sees Terminated and skips the state reset and
             // notification.
             Terminated = true;
+            // A reconnect still pending on the timer would open the channel again.
+            IPCReconnectTimer.Stop();
             if (pipeProxy != null)
             {
                 var _pipeProxy = (IClientChannel)pipeProxy;
@@ -134,7 +136,7 @@ namespace WindowsUIClient.IPC_WCF_Service
         }
         public System.Threading.Tasks.Task TerminateAsync()
         {
-            return System.Threading.Tasks.Task.Factory.StartNew(() => this.Terminate());
+            return System.Threading.Tasks.Task.Factory.StartNew(() => this.Terminate()).Unwrap();
         }
         #endregion
         #region Internal Methods
@@ -149,9 +151,10 @@ namespace WindowsUIClient.IPC_WCF_Service
         }
         private void CriaCanalComunicacaoServico()
         {
+            var _pipeFactory = pipeFactory;
             pipeFactory = null;
             // Handlers are detached from the old proxy so late events from it cannot overwrite the
-            // state of the replacement channel.
+            // state of the replacement channel; then the old channel and its factory are aborted.
             IClientChannel _pipeProxy = (IClientChannel)this.pipeProxy;
             if (_pipeProxy != null)
             {
@@ -160,6 +163,8 @@ namespace WindowsUIClient.IPC_WCF_Service
                 _pipeProxy.Opened -= PipeProxyOpened;
                 _pipeProxy.Closing -= pipeProxyClosing;
                 _pipeProxy.Opening -= pipeProxy_Opening;
+                _pipeProxy.Abort();
+                _pipeFactory.Abort();
                 _pipeProxy = null;
             }
             var Configuracao = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None);
@@ -235,7 +240,7 @@ namespace WindowsUIClient.IPC_WCF_Service
                 RetaguardaConnection_OldState = RetaguardaConnection_CurrentState;
                 RetaguardaConnection_CurrentState = WCF_IPC_Library.RetaguardaConnection_State.Desconhecido;
                 Tuple<WCF_IPC_Library.RetaguardaConnection_State, WCF_IPC_Library.RetaguardaConnection_State> _stateChangedArgs = new Tuple<WCF_IPC_Library.RetaguardaConnection_State, WCF_IPC_Library.RetaguardaConnection_State>(RetaguardaConnection_OldState, RetaguardaConnection_CurrentState);
-                this.OnRetaguarda_StateChanged.Invoke(_stateChangedArgs);
+                this.OnRetaguarda_StateChanged?.Invoke(_stateChangedArgs);
             }
         }
         private async void PipeProxyOpened(object sender, EventArgs e)
@@ -266,7 +271,7 @@ namespace WindowsUIClient.IPC_WCF_Service
                 // Raised on both paths; after a failure the pair reflects the reset to Desconhecido
                 // done by the fault handling.
                 Tuple<WCF_IPC_Library.RetaguardaConnection_State, WCF_IPC_Library.RetaguardaConnection_State> _stateChangedArgs = new Tuple<WCF_IPC_Library.RetaguardaConnection_State, WCF_IPC_Library.RetaguardaConnection_State>(RetaguardaConnection_OldState, RetaguardaConnection_CurrentState);
-                this.OnRetaguarda_StateChanged.Invoke(_stateChangedArgs);
+                this.OnRetaguarda_StateChanged?.Invoke(_stateChangedArgs);
             }
         }
         private void PipeProxyFaulted(object sender, EventArgs e)
@@ -278,7 +283,7 @@ namespace WindowsUIClient.IPC_WCF_Service
             RetaguardaConnection_OldState = RetaguardaConnection_CurrentState;
             RetaguardaConnection_CurrentState = WCF_IPC_Library.RetaguardaConnection_State.Desconhecido;
             Tuple<WCF_IPC_Library.RetaguardaConnection_State, WCF_IPC_Library.RetaguardaConnection_State> _stateChangedArgs = new Tuple<WCF_IPC_Library.RetaguardaConnection_State, WCF_IPC_Library.RetaguardaConnection_State>(RetaguardaConnection_OldState, RetaguardaConnection_CurrentState);
-            this.OnRetaguarda_StateChanged.Invoke(_stateChangedArgs);
+            this.OnRetaguarda_StateChanged?.Invoke(_stateChangedArgs);
             // A faulted WCF channel cannot be reopened, so a fresh channel must exist before the
             // timer fires the next Open.
             CriaCanalComunicacaoServico();
@@ -301,7 +306,7 @@ namespace WindowsUIClient.IPC_WCF_Service
             // Item1 is the previous state, Item2 the new one, matching the tuples built locally.
             RetaguardaConnection_OldState = StateChangeData.Item1;
             RetaguardaConnection_CurrentState = StateChangeData.Item2;
-            this.OnRetaguarda_StateChanged.Invoke(StateChangeData);
+            this.OnRetaguarda_StateChanged?.Invoke(StateChangeData);
         }
         public void WindowsService_StateChanged(WindowsService_State NewState)
         {

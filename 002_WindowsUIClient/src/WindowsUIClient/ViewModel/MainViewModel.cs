@@ -21,6 +21,7 @@ namespace WindowsUIClient.ViewModel
     {
         string iconPath = "";
         string statusDesc = "";
+        readonly object statusLock = new object();
         protected MainViewModel()
         {
             //Vide Eventos do WindowsService
@@ -46,9 +47,8 @@ namespace WindowsUIClient.ViewModel
 
         void AtualizaStatusConexao()
         {
-            // Both fields are locked while being replaced; each lock takes the string object held
-            // at that moment, and the field is reassigned inside it.
-            lock (iconPath)
+            // One lock object that is never reassigned, so the two fields are replaced together.
+            lock (statusLock)
             {
                 lock (statusDesc)
                 {

@@ -136,6 +136,7 @@ namespace WindowsUIClient.ViewModel
             // Unsubscribed first so a state change arriving during shutdown does not touch the
             // closing UI.
             WindowsServiceClientIPC.Instance.OnRetaguarda_StateChanged -= ClientIPCWindowsService_OnRetaguarda_StateChanged;
+            WindowsServiceClientIPC.Instance.PropertyChanged -= ClientIPC_Instance_PropertyChanged;
             Application.Current.Shutdown();
         }
 

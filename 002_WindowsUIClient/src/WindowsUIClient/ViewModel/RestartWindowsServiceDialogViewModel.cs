@@ -60,8 +60,8 @@ namespace WindowsUIClient.ViewModel
         }
 
         /// <summary>
-        /// Runs on the caller's thread up to the first await, so each Thread.Sleep here blocks that
-        /// thread for two seconds.
+        /// Each two-second pause is awaited, so the caller's (UI) thread stays free to show the busy
+        /// messages.
         /// </summary>
         public async void ReinciaWindowsServiceCore()
         {
@@ -70,10 +70,10 @@ namespace WindowsUIClient.ViewModel
                 return;
             }
 
-            System.Threading.Thread.Sleep(2000);
+            await System.Threading.Tasks.Task.Delay(2000);
             SetIsBusy(true, "Analisando Serviços.");
 
-            System.Threading.Thread.Sleep(2000);
+            await System.Threading.Tasks.Task.Delay(2000);
 
             // Asked first so an absent service gets an error message instead of a start or stop
             // attempt.
@@ -84,18 +84,18 @@ namespace WindowsUIClient.ViewModel
                 if (_windowsService.RefreshedStatus() == ServiceControllerStatus.Running)
                 {
                     SetIsBusy(true, "Parando o Serviço...");
-                    System.Threading.Thread.Sleep(2000);
+                    await System.Threading.Tasks.Task.Delay(2000);
                     //Vide Serviço do Client
                     await _windowsService.PararAsync();
                     SetIsBusy(true, "Iniciando o Serviço...");
-                    System.Threading.Thread.Sleep(2000);
+                    await System.Threading.Tasks.Task.Delay(2000);
                     //Vide Serviço do Client
                     await _windowsService.IniciarAsync();
                 }
                 else if ((_windowsService.RefreshedStatus() == ServiceControllerStatus.Stopped) && (MessageBoxService.ShowMessage("Serviço de Sincronização esta instalado nesse computador, porém não esta em execução, Deseja tentar inicia-lo ?", "Atenção", MessageButton.YesNo, MessageIcon.Warning) == MessageResult.Yes))
                 {
                     SetIsBusy(true, "Iniciando Serviço...");
-                    System.Threading.Thread.Sleep(2000);
+                    await System.Threading.Tasks.Task.Delay(2000);
 
                     //Vide Serviço do Client
                     await _windowsService.IniciarAsync();
@@ -110,7 +110,7 @@ namespace WindowsUIClient.ViewModel
             //Finaliza
             SetIsBusy(false);
 
-            System.Threading.Thread.Sleep(2000);
+            await System.Threading.Tasks.Task.Delay(2000);
 
             // Closes the dialog whatever the outcome, including when the service is not installed
             // or the user declines.

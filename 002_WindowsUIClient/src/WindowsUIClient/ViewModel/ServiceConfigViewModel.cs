@@ -375,7 +375,7 @@ namespace WindowsUIClient.ViewModel
         {
             bool _bloquearOperacoesIPC = false;
             if (_windowsService.Instalado("SelnerelSyncClientService") &&
-                    (WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.WindowsServiceIPCConnection_CurrentState == WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.IPCconnectionState.Conectado))
+                    (WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.WindowsServiceIPCConnection_CurrentState != WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.IPCconnectionState.Conectado))
             {
                 _bloquearOperacoesIPC = true;
                 MessageBoxService.ShowMessage("Serviço do Windows não conectado.", "Operação Inválida",
@@ -474,13 +474,13 @@ namespace WindowsUIClient.ViewModel
         {
             get
             {
-                // A missing section reads as Windows authentication, which also makes User and
-                // Password optional in validation.
+                // A missing section or key reads as Windows authentication, as the service reads
+                // it, which also makes User and Password optional in validation.
                 if (EditableServiceXmlConfig.Configs["EndpointSQLServer"] == null)
                 {
                     return true;
                 }
-                return EditableServiceXmlConfig.Configs["EndpointSQLServer"].GetBoolean(@"WindowsAuthentication");
+                return EditableServiceXmlConfig.Configs["EndpointSQLServer"].GetBoolean(@"WindowsAuthentication", true);
             }
             set
             {
@@ -705,11 +705,20 @@ namespace WindowsUIClient.ViewModel
 
             // The service is sent the unsaved edited values, so a connection can be tested before
             // saving.
-            Tuple<bool, string> _testeConexao = await WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.TestDataBaseConnectionAsync(InstanciaDataBaseNome,
+            Tuple<bool, string> _testeConexao;
+            try
+            {
+                _testeConexao = await WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.TestDataBaseConnectionAsync(InstanciaDataBaseNome,
                                                                                                                                                        InstanciaDataBaseAutenticacaoWindows,
                                                                                                                                                        InstanciaDataBaseUsuario,
                                                                                                                                                        InstanciaDatabaseSenha,
                                                                                                                                                        InstanciaDataBaseNomeBancoDados);
+            }
+            catch (Exception ex)
+            {
+                // A failed IPC call is a failed test.
+                _testeConexao = new Tuple<bool, string>(false, ex.Message);
+            }
                                                                                                 
             
             bool _result = _testeConexao.Item1;
@@ -760,7 +769,15 @@ namespace WindowsUIClient.ViewModel
         {
             SetIsBusy(true, "Testando Url...");
             bool _result = false;
-            Tuple<bool, string> _testeUrl = await WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.TestUrlAsync(UrlServidorRetaguarda + "/SignalR");
+            Tuple<bool, string> _testeUrl;
+            try
+            {
+                _testeUrl = await WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.TestUrlAsync(UrlServidorRetaguarda + "/SignalR");
+            }
+            catch (Exception ex)
+            {
+                _testeUrl = new Tuple<bool, string>(false, ex.Message);
+            }
 
             _result = _testeUrl.Item1;
             string _resultMessage = _testeUrl.Item2;
@@ -803,7 +820,7 @@ namespace WindowsUIClient.ViewModel
                 if (value != EditableTokenConfig.Configs["Identity"].GetInt(@"Endpoint", 0))
                 {
                     EditableTokenConfig.Configs["Identity"].Set(@"Endpoint", value);
-                    this.RaisePropertyChanged(vm => vm.GeralConfigChanged);
+                    this.RaisePropertyChanged(vm => vm.TokenConfigChanged);
                 }
             }
         }
@@ -838,7 +855,7 @@ namespace WindowsUIClient.ViewModel
                 if (value != _tokenRetorno)
                 {
                     EditableTokenConfig.Configs["Identity"].Set(@"ServerToken", value.ToString());
-                    this.RaisePropertyChanged(vm => vm.GeralConfigChanged);
+                    this.RaisePropertyChanged(vm => vm.TokenConfigChanged);
                 }
             }
         }
@@ -860,9 +877,9 @@ namespace WindowsUIClient.ViewModel
         }
         public async void TokenSaveCore()
         {
-            // LocalToken must be present and hold a valid Guid text. new Guid throws otherwise,
-            // and this happens before the confirmation prompt and outside the try block.
-            Guid TokenMaquina = new Guid(EditableTokenConfig.Configs["Identity"].GetString("LocalToken"));
+            // LocalToken must be present and hold a valid Guid text. new Guid throws otherwise, in
+            // the try block below, and the failure is shown like a refusal.
+            Guid TokenMaquina;
 
             bool _salvouConfiguracoes = false;
             string _result = "";
@@ -874,6 +891,7 @@ namespace WindowsUIClient.ViewModel
             SetIsBusy(true, "Salvando Configurações...");
             try
             {
+                TokenMaquina = new Guid(EditableTokenConfig.Configs["Identity"].GetString("LocalToken"));
                 // The service is asked to use the token first, and the registry is written only
                 // when it reports success. A rejected token leaves the stored values as they were.
                 Tuple<bool, string> _retornoServico = await WindowsUIClient.IPC_WCF_Service.WindowsServiceClientIPC.Instance.UtilizarToken(Endpoint, Token, TokenMaquina);
