@@ -1,5 +1,5 @@
 // Stand-in for the Topshelf service host (not served by NuGet here), written from the calls in
-// 001_WindowsServiceClient/src/Program.cs. There is no Windows service manager on this machine:
+// WindowsServiceClient/Program.cs. There is no Windows service manager on this machine:
 // with no argument the service runs in the console until Ctrl+C or HostControl.Stop; `install`
 // and `uninstall` run the install hooks and say that no service manager is here.
 using System;
