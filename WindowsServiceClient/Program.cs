@@ -69,16 +69,16 @@ namespace WindowsServiceClient
         public static void GerarGuidToken()
         {
             string xKeyRoot = @"Software\Selnerel\Synchronization Client\Identity";
-            using (var subKeySetoresVendaServicoSelnerel = Registry.LocalMachine.CreateSubKey(xKeyRoot))
+            using (var subKeyIdentity = Registry.LocalMachine.CreateSubKey(xKeyRoot))
             {
-                if (subKeySetoresVendaServicoSelnerel != null)
+                if (subKeyIdentity != null)
                 {
-                    if (Convert.ToString(subKeySetoresVendaServicoSelnerel.GetValue("LocalToken")) == "")
+                    if (Convert.ToString(subKeyIdentity.GetValue("LocalToken")) == "")
                     {
-                        subKeySetoresVendaServicoSelnerel.SetValue("LocalToken", Guid.NewGuid().ToString());
+                        subKeyIdentity.SetValue("LocalToken", Guid.NewGuid().ToString());
                     }
 
-                    subKeySetoresVendaServicoSelnerel.Close();
+                    subKeyIdentity.Close();
                 }
             }
         }

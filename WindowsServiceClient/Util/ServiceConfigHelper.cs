@@ -9,13 +9,13 @@ namespace WindowsServiceClient.Util
 {
     public class ServiceConfigHelper
     {        
-        private string LogFilePath;
-        private const string LogFileName = "ClientSynchService.config";        
+        private string ConfigFilePath;
+        private const string ConfigFileName = "ClientSynchService.config";        
         private ServiceConfig _serviceConfig;
         private AssemblyInfoHelper _assemblyHelper = new AssemblyInfoHelper(typeof(ServiceConfigHelper).Assembly);
         public ServiceConfigHelper()
         {
-              LogFilePath = Path.Combine(_assemblyHelper.AssemblyDirectory, LogFileName);
+              ConfigFilePath = Path.Combine(_assemblyHelper.AssemblyDirectory, ConfigFileName);
         }
         
         public ServiceConfig ServiceConfig
@@ -29,7 +29,7 @@ namespace WindowsServiceClient.Util
             bool result = false;
             XmlConfigSource reader = null;
             FileStream fileStream = null;
-            FileInfo fileconfig = new FileInfo(LogFilePath);
+            FileInfo fileconfig = new FileInfo(ConfigFilePath);
             if (!fileconfig.Exists)
             {
                 var f =fileconfig.Create();
@@ -52,7 +52,7 @@ namespace WindowsServiceClient.Util
                 try
                 {
                     reader = new XmlConfigSource();
-                    reader.Load(LogFilePath);
+                    reader.Load(ConfigFilePath);
                     IConfig sqlServer = reader.Configs["EndpointSQLServer"];
                     ServiceConfig = new ServiceConfig
                     {
@@ -120,7 +120,7 @@ namespace WindowsServiceClient.Util
                 sqlServer.Set("Password", ServiceConfig.InstanciaDatabaseSenha);
                 sqlServer.Set("WindowsAuthentication", ServiceConfig.InstanciaDataBaseAutenticacaoWindows);
                 writer.AddConfig("ServidorRetaguarda").Set("UrlServidor", ServiceConfig.UrlServidorRetaguarda);
-                writer.Save(LogFilePath);
+                writer.Save(ConfigFilePath);
             }
             catch (Exception ex)
             {

@@ -25,7 +25,7 @@ namespace WindowsUIClient.ViewModel
         protected MainViewModel()
         {
             //Vide Eventos do WindowsService
-            WindowsServiceClientIPC.Instance.OnRetaguarda_StateChanged += ClientIPCWindowsService_OnRetaguarda_StateChanged;
+            WindowsServiceClientIPC.Instance.OnRetaguarda_StateChanged += WindowsServiceClientIPC_OnRetaguarda_StateChanged;
 
             //Vide Eventos do Client
             WindowsServiceClientIPC.Instance.PropertyChanged += ClientIPC_Instance_PropertyChanged;
@@ -40,7 +40,7 @@ namespace WindowsUIClient.ViewModel
             }
         }
 
-        void ClientIPCWindowsService_OnRetaguarda_StateChanged(Tuple<RetaguardaConnection_State, RetaguardaConnection_State> obj)
+        void WindowsServiceClientIPC_OnRetaguarda_StateChanged(Tuple<RetaguardaConnection_State, RetaguardaConnection_State> obj)
         {
             AtualizaStatusConexao();
         }

@@ -38,7 +38,7 @@ namespace WindowsUIClient.ViewModel
         protected MainWindowViewModel()
         {
             //Vide Eventos do WindowsService
-            WindowsServiceClientIPC.Instance.OnRetaguarda_StateChanged += ClientIPCWindowsService_OnRetaguarda_StateChanged;
+            WindowsServiceClientIPC.Instance.OnRetaguarda_StateChanged += WindowsServiceClientIPC_OnRetaguarda_StateChanged;
 
             //Vide Eventos do Client
             WindowsServiceClientIPC.Instance.PropertyChanged += ClientIPC_Instance_PropertyChanged;
@@ -135,7 +135,7 @@ namespace WindowsUIClient.ViewModel
             SaidadoAplicativoSolicitada = true;
             // Unsubscribed first so a state change arriving during shutdown does not touch the
             // closing UI.
-            WindowsServiceClientIPC.Instance.OnRetaguarda_StateChanged -= ClientIPCWindowsService_OnRetaguarda_StateChanged;
+            WindowsServiceClientIPC.Instance.OnRetaguarda_StateChanged -= WindowsServiceClientIPC_OnRetaguarda_StateChanged;
             WindowsServiceClientIPC.Instance.PropertyChanged -= ClientIPC_Instance_PropertyChanged;
             Application.Current.Shutdown();
         }
@@ -173,7 +173,7 @@ namespace WindowsUIClient.ViewModel
             }
         }
 
-        void ClientIPCWindowsService_OnRetaguarda_StateChanged(Tuple<RetaguardaConnection_State, RetaguardaConnection_State> obj)
+        void WindowsServiceClientIPC_OnRetaguarda_StateChanged(Tuple<RetaguardaConnection_State, RetaguardaConnection_State> obj)
         {
             // Ignores late events once exit has been requested.
             if (SaidadoAplicativoSolicitada) { return; }
