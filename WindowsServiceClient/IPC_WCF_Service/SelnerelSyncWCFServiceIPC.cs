@@ -63,10 +63,10 @@ namespace WindowsServiceClient.IPC_WCF_Service
                 {
                     ClientsUIconectados.Add(callback);
                 }
-                Console.WriteLine(string.Concat("ClienteUI Registrado com Sucesso!"));
+                Console.WriteLine("ClienteUI Registrado com Sucesso!");
 
                 LogHelper.Log(LogHelper.LogTarget.EventLog,
-                    string.Concat("ClienteUI Registrado com Sucesso!"), LogHelper.LogType.Info);
+                    "ClienteUI Registrado com Sucesso!", LogHelper.LogType.Info);
             }
         }
 
@@ -81,7 +81,7 @@ namespace WindowsServiceClient.IPC_WCF_Service
                 lock (ClientsUIconectados) ClientsUIconectados.RemoveAll(c => ((IContextChannel)c).SessionId == sessao);
                 Console.WriteLine("ClienteUI desconectado com Sucesso!");
                 LogHelper.Log(LogHelper.LogTarget.EventLog,
-                    string.Concat("ClienteUI Desconectado com Sucesso!"), LogHelper.LogType.Info);
+                    "ClienteUI Desconectado com Sucesso!", LogHelper.LogType.Info);
                 return true;
             }
             catch (Exception)
@@ -188,13 +188,12 @@ namespace WindowsServiceClient.IPC_WCF_Service
         public Tuple<bool, string> TestUrl(string Url)
         {
             string mensagem = "";
-            AssemblyInfoHelper mSharedInfoVersion = new AssemblyInfoHelper(Assembly.GetExecutingAssembly());
             bool Result = false;
             try
             {
                 using (HubConnection retaguardaHubConnection = new HubConnection(new Uri(Url).ToString()))
                 {
-                    var _hub = retaguardaHubConnection.CreateHubProxy("SynchServerHub");
+                    retaguardaHubConnection.CreateHubProxy("SynchServerHub");
                     // A server that never answers is a failure. With the 30 s that Dispose then waits
                     // for the start still pending, the call ends within the UI's one-minute timeout.
                     if (!retaguardaHubConnection.Start().Wait(TimeSpan.FromSeconds(20)))

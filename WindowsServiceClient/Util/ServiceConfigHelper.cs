@@ -28,12 +28,10 @@ namespace WindowsServiceClient.Util
         {
             bool result = false;
             XmlConfigSource reader = null;
-            FileStream fileStream = null;
             FileInfo fileconfig = new FileInfo(ConfigFilePath);
             if (!fileconfig.Exists)
             {
-                var f =fileconfig.Create();
-                f.Close();
+                fileconfig.Create().Close();
                 ServiceConfig = new ServiceConfig
                 {
                     UrlServidorRetaguarda = "http://localhost:8088",
@@ -71,10 +69,6 @@ namespace WindowsServiceClient.Util
                         "Erro ao Carregar Arquivo de Configurações do Serviço." + Environment.NewLine + ex.Message,
                         LogHelper.LogType.Erro);
                     result = false;
-                }
-                finally
-                {
-                    if (fileStream != null) fileStream.Close();
                 }
             }
 

@@ -165,7 +165,6 @@ namespace WindowsUIClient.IPC_WCF_Service
                 _pipeProxy.Opening -= pipeProxy_Opening;
                 _pipeProxy.Abort();
                 _pipeFactory.Abort();
-                _pipeProxy = null;
             }
             var Configuracao = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None);
             var sectionGroup = ServiceModelSectionGroup.GetSectionGroup(Configuracao);
