@@ -125,7 +125,7 @@ namespace Tests
         private static ConnectionState Link { get { return ClientAlwaysConnectedSignalR.Instance.StatusConexaoRetaguarda_Current; } }
 
         [Fact]
-        public void T1_Start_opens_the_IPC_host_and_connects_the_back_office_link()
+        public void Start_opens_the_IPC_host_and_connects_the_back_office_link()
         {
             Assert.True(new ConnectedService().Start(service));
 
@@ -136,7 +136,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T2_A_registered_UI_gets_each_link_state_until_it_cancels_and_token_needs_the_link()
+        public void A_registered_UI_gets_each_link_state_until_it_cancels_and_token_needs_the_link()
         {
             using (var ipc = new IpcSession())
             {
@@ -164,7 +164,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T3_UtilizarToken_is_accepted_only_for_the_endpoint_token_pair()
+        public void UtilizarToken_is_accepted_only_for_the_endpoint_token_pair()
         {
             using (var ipc = new IpcSession())
             {
@@ -176,7 +176,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T4_TestUrl_connects_to_the_hub_or_says_why_not()
+        public void TestUrl_connects_to_the_hub_or_says_why_not()
         {
             using (var ipc = new IpcSession())
             {
@@ -197,7 +197,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T5_Stop_and_restart_over_IPC_reach_the_HostControl_given_to_Start()
+        public void Stop_and_restart_over_IPC_reach_the_HostControl_given_to_Start()
         {
             using (var ipc = new IpcSession())
             {
@@ -209,7 +209,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T6_SetCurrentConfig_saves_and_restarts_or_keeps_the_running_config()
+        public void SetCurrentConfig_saves_and_restarts_or_keeps_the_running_config()
         {
             // Not in the IPC contract: called on the service object.
             var ipc = new SelnerelSyncWCFServiceIPC(HostWCF_ServiceIPC.Instance);
@@ -243,7 +243,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T7_Stop_ends_the_host_and_the_link_and_a_second_start_is_refused()
+        public void Stop_ends_the_host_and_the_link_and_a_second_start_is_refused()
         {
             Assert.True(new ConnectedService().Stop(service));
 
