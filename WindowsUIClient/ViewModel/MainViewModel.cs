@@ -50,17 +50,13 @@ namespace WindowsUIClient.ViewModel
             // One lock object that is never reassigned, so the two fields are replaced together.
             lock (statusLock)
             {
-                lock (statusDesc)
-                {
-                    Tuple<string, string> icon = Utilitarios.GetCurrentStatusIconName();
-                    // Builds a relative path from the icon name, e.g. a name "ok" gives
-                    // "../Imagens/ok.ico".
-                    iconPath = "../Imagens/" + icon.Item1 + ".ico";
-                    statusDesc = icon.Item2;
-                }
-
+                Tuple<string, string> icon = Utilitarios.GetCurrentStatusIconName();
+                // Builds a relative path from the icon name, e.g. a name "ok" gives
+                // "../Imagens/ok.ico".
+                iconPath = "../Imagens/" + icon.Item1 + ".ico";
+                statusDesc = icon.Item2;
             }
-            // Raised after the locks are released, so bindings read the new values.
+            // Raised after the lock is released, so bindings read the new values.
             this.RaisePropertyChanged(vm => vm.StatusDesc);
             this.RaisePropertyChanged(vm => vm.IconPath);
         }
